@@ -116,6 +116,7 @@ public partial class App : Application
         // primeira vez que for mostrada.
         _ = new System.Windows.Interop.WindowInteropHelper(janela).EnsureHandle();
         janela.PedidoOcultar += OcultarManual;
+        janela.PedidoMostrar += MostrarPeloMenu;
 
         timerOcultar = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(MsPrimeiroToque) };
         // One-shot: the tick stops itself, so each AgendarOcultar restart gives a full 350 ms

@@ -36,6 +36,11 @@ namespace TecladoSollabex
         private const uint SWP_NOSIZE = 0x0001;
         private const uint SWP_NOMOVE = 0x0002;
         private const uint SWP_NOACTIVATE = 0x0010;
+        private const int WM_HOTKEY = 0x0312;
+        private const int ID_ATALHO = 1;
+        private const uint MOD_WIN = 0x0008;
+        private const uint MOD_NOREPEAT = 0x4000;
+        private const uint VK_O = 0x4F;
 
         private readonly Configuracao cfg;
         private readonly Processador proc;
@@ -77,6 +82,10 @@ namespace TecladoSollabex
         /// what hiding means.
         /// </summary>
         public event Action PedidoOcultar;
+        /// <summary>
+        /// Raised by Win+O while the bar is hidden.
+        /// </summary>
+        public event Action PedidoMostrar;
 
         /// <summary>
         /// The closing Atualizar paints the initial state, because Mudou only fires on later
@@ -443,6 +452,7 @@ namespace TecladoSollabex
         /// The handle exists only from this point, so the styles are set here, before the window is
         /// first shown. NOACTIVATE keeps focus in the target program so sent keys reach it,
         /// TOOLWINDOW keeps the bar out of Alt+Tab, and the hook is attached on the same handle.
+        /// The handle lives while the bar is hidden, so Win+O, registered on it, works then too.
         /// </summary>
         protected override void OnSourceInitialized(EventArgs e)
         {
@@ -451,11 +461,14 @@ namespace TecladoSollabex
             long ex = Nativo.LerEstiloEx(hwnd);
             Nativo.GravarEstiloEx(hwnd, ex | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW | WS_EX_TOPMOST);
             HwndSource.FromHwnd(hwnd).AddHook(ProcessarMensagem);
+            if (!Nativo.RegisterHotKey(hwnd, ID_ATALHO, MOD_WIN | MOD_NOREPEAT, VK_O))
+                Registro.Escrever("Aviso: não foi possível registrar o atalho Win+O");
         }
 
         /// <summary>
         /// Mouse activation is answered with MA_NOACTIVATE, so clicks still arrive without taking
-        /// focus, and the tablet query disables system gestures over the bar. Every message that
+        /// focus, and the tablet query disables system gestures over the bar. Win+O asks to hide
+        /// the bar while visible and to show it while hidden. Every message that
         /// BarraAncorada recognises is marked handled, and a wParam of 1 while visible queues a
         /// re-dock. Display and DPI changes also queue one but stay unhandled, so WPF still
         /// processes them. Re-docking is queued at Background priority rather than run inside the
@@ -472,6 +485,13 @@ namespace TecladoSollabex
             {
                 tratado = true;
                 return (IntPtr)TABLET_DISABLE_GESTURES;
+            }
+            if (msg == WM_HOTKEY && wParam.ToInt32() == ID_ATALHO)
+            {
+                if (IsVisible) PedidoOcultar?.Invoke();
+                else PedidoMostrar?.Invoke();
+                tratado = true;
+                return IntPtr.Zero;
             }
             if (barra.EhMensagem(msg))
             {
