@@ -467,12 +467,12 @@ namespace TecladoSollabex
 
         /// <summary>
         /// Mouse activation is answered with MA_NOACTIVATE, so clicks still arrive without taking
-        /// focus, and the tablet query disables system gestures over the bar. Win+O asks to hide
-        /// the bar while visible and to show it while hidden. Every message that
+        /// focus, and the tablet query disables system gestures over the bar. Every message that
         /// BarraAncorada recognises is marked handled, and a wParam of 1 while visible queues a
         /// re-dock. Display and DPI changes also queue one but stay unhandled, so WPF still
         /// processes them. Re-docking is queued at Background priority rather than run inside the
         /// hook.
+        /// Win+O asks to hide the bar while it is visible and to show it while hidden.
         /// </summary>
         private IntPtr ProcessarMensagem(IntPtr h, int msg, IntPtr wParam, IntPtr lParam, ref bool tratado)
         {
