@@ -217,10 +217,12 @@ public class Configuracao
         if (string.IsNullOrEmpty(processo)) return true;
         // Entries are trimmed and stripped of any extension before a case-insensitive match, so an
         // entry like App.exe with a trailing space matches the process app.
-        bool Casa(System.Collections.Generic.List<string> l) =>
-            l.Any(p => string.Equals(Path.GetFileNameWithoutExtension(p.Trim()), processo,
-                                     StringComparison.OrdinalIgnoreCase));
+        bool Casa(System.Collections.Generic.List<string> l) => l.Any(p => MesmoProcesso(p, processo));
         if (Casa(ProcessosIgnorados)) return false;
         return ProcessosPermitidos.Count == 0 || Casa(ProcessosPermitidos);
     }
+
+    // Também usado por Regra.Combina, para o critério de processo comparar do mesmo jeito.
+    internal static bool MesmoProcesso(string entrada, string processo) =>
+        string.Equals(Path.GetFileNameWithoutExtension(entrada.Trim()), processo, StringComparison.OrdinalIgnoreCase);
 }

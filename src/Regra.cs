@@ -3,7 +3,6 @@
  * focused field; an unused criterion stays null, so Configuracao leaves it out of the file.
  */
 using System;
-using System.IO;
 
 namespace TecladoSollabex;
 
@@ -36,8 +35,7 @@ public class Regra
     public bool Combina(InfoFoco info)
     {
         // O processo compara como em Configuracao.ProcessoAceito.
-        if (Processo != null && !string.Equals(Path.GetFileNameWithoutExtension(Processo.Trim()), info.Processo,
-                                                StringComparison.OrdinalIgnoreCase)) return false;
+        if (Processo != null && !Configuracao.MesmoProcesso(Processo, info.Processo)) return false;
         if (JanelaTitulo != null && (info.JanelaTitulo == null
             || info.JanelaTitulo.IndexOf(JanelaTitulo, StringComparison.OrdinalIgnoreCase) < 0)) return false;
         return Igual(JanelaClasse, info.JanelaClasse) && Igual(CampoId, info.CampoId)
