@@ -238,7 +238,7 @@ namespace TecladoSollabex
                 b = new Button();
             b.Style = (Style)FindResource("EstiloTecla");
 
-            var principal = new TextBlock
+            var sub = new TextBlock
             {
                 HorizontalAlignment = HorizontalAlignment.Left,
                 VerticalAlignment = VerticalAlignment.Top,
@@ -246,7 +246,7 @@ namespace TecladoSollabex
                 FontWeight = FontWeights.Medium,
                 IsHitTestVisible = false
             };
-            var marca = new TextBlock
+            var rotulo = new TextBlock
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center,
@@ -254,17 +254,15 @@ namespace TecladoSollabex
                 IsHitTestVisible = false
             };
             var grade = new Grid { IsHitTestVisible = false };
-            grade.Children.Add(principal);
-            grade.Children.Add(marca);
+            grade.Children.Add(sub);
+            grade.Children.Add(rotulo);
             b.Content = grade;
 
             // The lambda captures this key's t and numerico, so each button always reports its own
             // key.
             b.Click += (s, e) => Pressionar(t, numerico);
 
-            // Note the crossed names: Rotulo receives the centred marca and Sub receives the
-            // top-left principal.
-            teclas.Add(new TeclaUI { T = t, Numerico = numerico, Botao = b, Rotulo = marca, Sub = principal });
+            teclas.Add(new TeclaUI { T = t, Numerico = numerico, Botao = b, Rotulo = rotulo, Sub = sub });
             return b;
         }
 
@@ -303,33 +301,33 @@ namespace TecladoSollabex
         /// </summary>
         private void Atualizar()
         {
-            foreach (var trecla in teclas)
+            foreach (var tecla in teclas)
             {
-                trecla.Rotulo.Text = proc.Rotulo(trecla.T, trecla.Numerico);
+                tecla.Rotulo.Text = proc.Rotulo(tecla.T, tecla.Numerico);
 
-                string sub = proc.Secundario(trecla.T, trecla.Numerico);
-                trecla.Sub.Text = sub ?? "";
-                trecla.Sub.Visibility = sub == null ? Visibility.Collapsed : Visibility.Visible;
-                trecla.Sub.Foreground = textoSecundario;
+                string sub = proc.Secundario(tecla.T, tecla.Numerico);
+                tecla.Sub.Text = sub ?? "";
+                tecla.Sub.Visibility = sub == null ? Visibility.Collapsed : Visibility.Visible;
+                tecla.Sub.Foreground = textoSecundario;
 
                 Brush fundo = fundoTecla, borda = bordaTecla, texto = textoTecla;
                 FontWeight peso = FontWeights.Medium;
-                if (trecla.T.Tipo == TipoTecla.Enter)
+                if (tecla.T.Tipo == TipoTecla.Enter)
                 {
                     fundo = fundoEnter; borda = fundoEnter; texto = textoEnter; peso = FontWeights.Bold;
                 }
-                else if (proc.Ativa(trecla.T))
+                else if (proc.Ativa(tecla.T))
                 {
                     fundo = fundoAtivo; borda = bordaAtiva; texto = textoAtivo; peso = FontWeights.Bold;
                 }
-                else if (EhFuncional(trecla.T))
+                else if (EhFuncional(tecla.T))
                 {
                     fundo = fundoFunc; borda = bordaFunc; texto = textoFunc;
                 }
-                trecla.Botao.Background = fundo;
-                trecla.Botao.BorderBrush = borda;
-                trecla.Rotulo.Foreground = texto;
-                trecla.Rotulo.FontWeight = peso;
+                tecla.Botao.Background = fundo;
+                tecla.Botao.BorderBrush = borda;
+                tecla.Rotulo.Foreground = texto;
+                tecla.Rotulo.FontWeight = peso;
             }
             TextoStatus.Text = proc.Status();
         }
@@ -352,11 +350,11 @@ namespace TecladoSollabex
             if (modoNumerico)
                 GradeNumerica.Width = Math.Min(Corpo.ActualWidth, Math.Max(360, Corpo.ActualHeight * 1.6));
 
-            foreach (var trecla in teclas)
+            foreach (var tecla in teclas)
             {
-                bool pequena = trecla.T.Tipo == TipoTecla.Caractere || trecla.T.Tipo == TipoTecla.Morta;
-                trecla.Rotulo.FontSize = Math.Max(11, altura * (pequena ? 0.40 : 0.29));
-                trecla.Sub.FontSize = Math.Max(9, altura * 0.22);
+                bool pequena = tecla.T.Tipo == TipoTecla.Caractere || tecla.T.Tipo == TipoTecla.Morta;
+                tecla.Rotulo.FontSize = Math.Max(11, altura * (pequena ? 0.40 : 0.29));
+                tecla.Sub.FontSize = Math.Max(9, altura * 0.22);
             }
         }
 
@@ -437,14 +435,14 @@ namespace TecladoSollabex
                 return;
             }
             string nome = info?.Nome?.Trim();
-            string proc = info?.Processo;
+            string processo = info?.Processo;
             if (string.IsNullOrEmpty(nome))
             {
-                TextoAlvo.Text = string.IsNullOrEmpty(proc) ? "campo de texto" : proc;
+                TextoAlvo.Text = string.IsNullOrEmpty(processo) ? "campo de texto" : processo;
             }
             else
             {
-                TextoAlvo.Text = string.IsNullOrEmpty(proc) ? nome : nome + "  ·  " + proc;
+                TextoAlvo.Text = string.IsNullOrEmpty(processo) ? nome : nome + "  ·  " + processo;
             }
         }
 
