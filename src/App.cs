@@ -222,13 +222,13 @@ public partial class App : Application
                 Atrasar(150, () =>
                 {
                     // The caret is read when the delay ends, not when the decision was made.
-                    if (CursorEmOutroPrograma(out IntPtr _janela, out string proc)
-                        && cfg.ProcessoAceito(proc))
+                    if (CursorEmOutroPrograma(out _, out string processo)
+                        && cfg.ProcessoAceito(processo))
                     {
                         ocultoManual = false;
                         // info is null in the no-information case, so a bare InfoFoco carrying
                         // only the process name becomes the target.
-                        Mostrar(info ?? new InfoFoco { Processo = proc }, somenteNumerico: false);
+                        Mostrar(info ?? new InfoFoco { Processo = processo }, somenteNumerico: false);
                     }
                     else if (podeFechar) AgendarOcultar();
                 });
@@ -305,8 +305,8 @@ public partial class App : Application
         // Polling acts only while the keyboard is hidden, so a visible keyboard is not retargeted
         // by it.
         if (!cfg.DetectarPorCursor || janela.IsVisible) return;
-        if (!CursorEmOutroPrograma(out IntPtr foco, out string proc)) return;
-        if (!cfg.ProcessoAceito(proc)) return;
+        if (!CursorEmOutroPrograma(out IntPtr foco, out string processo)) return;
+        if (!cfg.ProcessoAceito(processo)) return;
 
         // Campo que o usuário fechou de propósito: só volta a aparecer quando o
         // foco de fato mudar para outro campo.
@@ -315,7 +315,7 @@ public partial class App : Application
         // flag can be dropped.
         ocultoManual = false;
 
-        Mostrar(new InfoFoco { Processo = proc }, somenteNumerico: false);
+        Mostrar(new InfoFoco { Processo = processo }, somenteNumerico: false);
     }
 
     private bool CursorEmOutroPrograma(out IntPtr foco, out string processo)
