@@ -68,7 +68,7 @@ public class Configuracao
             return novo;
         }
         if (o is object[] lista)
-            return System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select<object, object>(lista, SemNulos));
+            return lista.Select(SemNulos).ToArray();
         return o;
     }
 
@@ -217,7 +217,7 @@ public class Configuracao
         if (string.IsNullOrEmpty(processo)) return true;
         // Entries are trimmed and stripped of any extension before a case-insensitive match, so an
         // entry like App.exe with a trailing space matches the process app.
-        bool Casa(System.Collections.Generic.List<string> l) => l.Any(p => MesmoProcesso(p, processo));
+        bool Casa(List<string> l) => l.Any(p => MesmoProcesso(p, processo));
         if (Casa(ProcessosIgnorados)) return false;
         return ProcessosPermitidos.Count == 0 || Casa(ProcessosPermitidos);
     }
